@@ -1,0 +1,25 @@
+using VelsaNia.Jobs;
+using VelsaNia.Jobs.Reporting;
+using VelsaNia.Jobs.Tasks;
+using Microsoft.Extensions.Options;
+using Npgsql;
+using System.Runtime.Versioning;
+using System.Text.Json;
+using System.Text.Encodings.Web;
+namespace VelsaNia;
+
+public sealed partial class ReportWorker : BackgroundService
+{
+    private sealed partial record ReportLookupOption(string Value, string Label);
+
+    /// <summary>
+    /// Describes where one filter pick-list comes from: a lookup table, the code and label
+    /// expressions, and the branch and active-status columns.
+    /// </summary>
+    private sealed record ReportLookupSource(
+        string Table,
+        string CodeExpression,
+        string LabelExpression,
+        string BranchColumn,
+        string ActiveColumn);
+}
