@@ -20,6 +20,19 @@ public sealed partial class ReportWorker : BackgroundService
     private sealed record ReportParameter(string Name, object? Value);
 
     /// <summary>
+    /// One report of tab_relatorio: its SQL, the clauses that compose it, and its filters.
+    /// </summary>
+    private sealed record ReportMetadata(
+        int Id,
+        int Code,
+        string Title,
+        string Sql,
+        string GroupBy,
+        string DefaultCondition,
+        string SecondaryOrder,
+        IReadOnlyList<ReportFilterMetadata> Filters);
+
+    /// <summary>
     /// DisplayFilters pairs each filter label with the text shown for the chosen value, alongside
     /// the SQL and its bound parameters.
     /// </summary>
@@ -46,7 +59,7 @@ public sealed partial class ReportWorker : BackgroundService
     /// Each query runs with a MaxRows cap of 500 unless the definition sets another value. An
     /// explicit null leaves the row count without a cap.
     /// </summary>
-    private sealed record CustomReportDefinition(
+    private sealed partial record CustomReportDefinition(
         string Id,
         int Code,
         string Title,

@@ -13,14 +13,14 @@ public sealed partial class ReportWorker : BackgroundService
 {
     private sealed partial record CustomReportDefinition
     {
-        public IReadOnlyList<ReportCatalogFilter> Filters { get; init; }
+        public IReadOnlyList<ReportCatalogFilter> Filters { get; init; } = Filters;
 
-        public string Sql { get; init; }
+        public string Sql { get; init; } = Sql;
 
         /// <summary>
         /// Optional row cap for the output; null means no cap is applied.
         /// </summary>
-        public int? MaxRows { get; init; }
+        public int? MaxRows { get; init; } = MaxRows;
 
         /// <summary>
         /// Positional deconstruction in declaration order, so a caller can write var (id, code,

@@ -1,6 +1,3 @@
-using VelsaNia.Jobs;
-using VelsaNia.Jobs.Reporting;
-using VelsaNia.Jobs.Tasks;
 using Microsoft.Extensions.Options;
 using Npgsql;
 using System.Runtime.Versioning;
@@ -10,8 +7,6 @@ namespace VelsaNia;
 
 public sealed partial class ReportWorker : BackgroundService
 {
-    private sealed partial record ReportLookupOption(string Value, string Label);
-
     /// <summary>
     /// Describes where one filter pick-list comes from: a lookup table, the code and label
     /// expressions, and the branch and active-status columns.
@@ -20,6 +15,6 @@ public sealed partial class ReportWorker : BackgroundService
         string Table,
         string CodeExpression,
         string LabelExpression,
-        string BranchColumn,
-        string ActiveColumn);
+        string? BranchColumn,
+        string? ActiveColumn);
 }

@@ -112,14 +112,14 @@ order by f.id_rel,
             reports.Values.SelectMany(static report => report.Filters).Select(static filter => filter.Id),
             cancellationToken);
 
-        var lookupKinds = await QueryLookupOptionsAsync(
-            connection,
-            codFilial,
+        var lookupKinds = await LoadLookupOptionsAsync(
             reports.Values
                 .SelectMany(static report => report.Filters)
                 .Select(static filter => filter.LookupKind)
                 .Distinct(StringComparer.OrdinalIgnoreCase),
-            cancellationToken);
+            connection,
+            cancellationToken,
+            codFilial);
 
         foreach (var report in reports.Values)
         {
@@ -195,7 +195,7 @@ order by ordem nulls last, display
         {
             options.Clear();
             command.Parameters.Clear();
-            command.Parameters.AddWithValue("id_rel_fil", filterId);
+            command.Parameters.AddWithValue("id_rel_fil", int.Parse(filterId, CultureInfo.InvariantCulture));
 
             // Each reader is disposed at the end of the iteration; Npgsql allows only one open
             // reader per connection, so the next ExecuteReaderAsync depends on this.
@@ -209,7 +209,7 @@ order by ordem nulls last, display
                     continue;
                 }
 
-                options.Add(new ReportLookupOption(display, value));
+                options.Add(new ReportLookupOption(value, display));
             }
 
             // A filter with no usable stored options gets no entry here, which lets the caller
@@ -288,5 +288,16 @@ order by ordem nulls last, display
         return result;
     }
 
-    private sealed record ReportLookupSource(string KeyColumn, string LabelColumn, bool FilterByCodFilial, string Sql);
+    /// <summary>
+    /// Builds the statement of one kind of LookupSources: key in column 0, label in column 1.
+    /// </summary>
+    private static ReportLookupQuery? LookupSourceFor(string kind) =>
+        LookupSources.TryGetValue(kind, out var source)
+            ? new ReportLookupQuery(source.CodeExpression, source.LabelExpression, source.BranchColumn is not null,
+                $"select {source.CodeExpression}::text, {source.LabelExpression}::text from {source.Table}"
+                + (source.BranchColumn is null ? "" : $" where {source.BranchColumn} = @cod_filial")
+                + $" order by {source.LabelExpression}")
+            : null;
+
+    private sealed record ReportLookupQuery(string KeyColumn, string LabelColumn, bool FilterByCodFilial, string Sql);
 }

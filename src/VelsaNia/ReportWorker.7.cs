@@ -47,8 +47,9 @@ public sealed partial class ReportWorker : BackgroundService
         ReportMetadata report;
         await using (var command = new NpgsqlCommand(reportLookupSql, connection))
         {
-            command.Parameters.AddWithValue("id_rel", (object?)request.ReportId ?? DBNull.Value);
-            command.Parameters.AddWithValue("cod_rel", (object?)request.ReportCode ?? DBNull.Value);
+            // Typed, so that a null id or code still tells the server the parameter's type.
+            command.Parameters.AddWithValue("id_rel", NpgsqlTypes.NpgsqlDbType.Text, (object?)request.ReportId ?? DBNull.Value);
+            command.Parameters.AddWithValue("cod_rel", NpgsqlTypes.NpgsqlDbType.Integer, (object?)request.ReportCode ?? DBNull.Value);
             command.Parameters.AddWithValue("cod_filial", codFilial);
 
             await using var reader = await command.ExecuteReaderAsync(cancellationToken);
@@ -77,6 +78,29 @@ public sealed partial class ReportWorker : BackgroundService
         };
 
         var plan = ComposeReportSql(report, request.Filters, codFilial);
+        var (columnNames, rows, decimalColumns) = await ReadReportRowsAsync(connection, plan.Sql, plan.Parameters, 500, cancellationToken);
+        return new ReportQueryResult(
+            codFilial,
+            report.Code,
+            report.Title,
+            plan.DisplayFilters,
+            columnNames,
+            rows,
+            decimalColumns,
+            reportFile);
+    }
+
+    /// <summary>
+    /// Reads every row of the SQL, at most maxRows of them (null reads all), in a read-only,
+    /// time-limited transaction; stored and built-in reports share it.
+    /// </summary>
+    private static async Task<(List<string> Columns, List<IReadOnlyDictionary<string, string>> Rows, HashSet<string> NumericColumns)> ReadReportRowsAsync(
+        NpgsqlConnection connection,
+        string sql,
+        IReadOnlyList<ReportParameter> parameters,
+        int? maxRows,
+        CancellationToken cancellationToken)
+    {
         var rows = new List<IReadOnlyDictionary<string, string>>();
         var columnNames = new List<string>();
         var decimalColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -92,19 +116,19 @@ public sealed partial class ReportWorker : BackgroundService
             await safetyCommand.ExecuteNonQueryAsync(cancellationToken);
         }
 
-        // The composed SQL is wrapped as a subquery so the 500-row limit applies whatever ordering
-        // or limit clauses it already has.
+        // The SQL is wrapped as a subquery so the row limit applies whatever ordering or limit
+        // clauses it already has; a null limit is no limit.
         await using (var reportCommand = new NpgsqlCommand(
-            $"select * from ({plan.Sql}) relatorio_portal limit @__limit", connection, transaction))
+            $"select * from ({sql}) relatorio_portal limit @__limit", connection, transaction))
         {
             // This is kept above the 120 s statement_timeout so the server-side limit fires before
             // the client gives up.
             reportCommand.CommandTimeout = 130;
-            foreach (var parameter in plan.Parameters)
+            foreach (var parameter in parameters)
             {
-                reportCommand.Parameters.AddWithValue(parameter.Name, parameter.Value);
+                reportCommand.Parameters.AddWithValue(parameter.Name, parameter.Value ?? DBNull.Value);
             }
-            reportCommand.Parameters.AddWithValue("__limit", 500);
+            reportCommand.Parameters.AddWithValue("__limit", (object?)maxRows ?? DBNull.Value);
 
             await using var reader = await reportCommand.ExecuteReaderAsync(cancellationToken);
             for (var i = 0; i < reader.FieldCount; i++)
@@ -135,14 +159,6 @@ public sealed partial class ReportWorker : BackgroundService
 
         // Committing ends the read-only transaction; nothing was written.
         await transaction.CommitAsync(cancellationToken);
-        return new ReportQueryResult(
-            codFilial,
-            report.Code,
-            report.Title,
-            plan.DisplayFilters,
-            columnNames,
-            rows,
-            decimalColumns,
-            reportFile);
+        return (columnNames, rows, decimalColumns);
     }
 }

@@ -44,3 +44,13 @@ public sealed record ActivationRefreshData(
     string OneBackendUrl,
     SyncOptions Sync,
     RemoteEngineActivationOptions? RemoteEngine);
+
+/// <summary>
+/// Sync settings handed out at activation; nothing in this service reads a member.
+/// </summary>
+public sealed record SyncOptions;
+
+/// <summary>
+/// The remote engine that serves this tenant; any value may be blank when activation left it unset.
+/// </summary>
+public sealed record RemoteEngineActivationOptions(string Url, string ApiVersion, string ApiKey);
