@@ -49,7 +49,7 @@ public sealed class ReportFormatting
             var digits = delphi.Groups[1].Success ? delphi.Groups[1].Value : "2";
             return char.ToLowerInvariant(delphi.Groups[2].Value[0]) switch
             {
-                'd' => Math.Round(number).ToString("F0", Brazil),
+                'd' => number.ToString("F0", Brazil),
                 'f' => number.ToString("F" + digits, Brazil),
                 'm' => number.ToString("C" + digits, Brazil),
                 _ => number.ToString("N" + digits, Brazil)
