@@ -32,7 +32,7 @@ public sealed class ReportFormatting
     public bool IsNumeric(string column) => _numericColumns?.Contains(column) == true && !IsIdentifier(column);
 
     /// <summary>
-    /// Without a format, a number keeps the decimals that the query gave it. Delphi's %.2n, %.2f,
+    /// Without a format, a number keeps the query's decimals, at most two. Delphi's %.2n, %.2f,
     /// %.2m and %d and masks such as #,##0.00 are honoured; any other value is shown as it is.
     /// </summary>
     public string Display(string column, string value)
@@ -62,7 +62,7 @@ public sealed class ReportFormatting
         }
 
         var separator = value.IndexOf('.');
-        return number.ToString("N" + (separator < 0 ? 0 : value.Length - separator - 1), Brazil);
+        return number.ToString("N" + (separator < 0 ? 0 : Math.Min(2, value.Length - separator - 1)), Brazil);
     }
 
     /// <summary>

@@ -14,7 +14,9 @@ public sealed class ReportFormattingTests
         Assert.Equal("1234,500", formatting.Display("Quantidade", "1234.5"));
         Assert.Equal("12.345,600", formatting.Display("Peso", "12345.6"));
         Assert.Equal("1235", formatting.Display("Inteiro", "1234.5"));
-        Assert.Equal("-1.234,5", formatting.Display("Margem", "-1234.5"));
+        Assert.Equal("-1.234,57", formatting.Display("Margem", "-1234.5678"));
+        Assert.Equal("17", formatting.Display("Margem", "17"));
+        Assert.Equal("1,5", formatting.Display("Margem", "1.5"));
         // Codes, text, columns that are not numeric and values that are no number stay as they are.
         Assert.Equal("1234", formatting.Display("Cod do Produto", "1234"));
         Assert.Equal("1234.5", formatting.Display("Outra", "1234.5"));
