@@ -207,7 +207,7 @@ public sealed class RemoteReportClient
     {
         // Values that are not integers or do not fit in 32 bits give null instead of throwing.
         return element.TryGetProperty(name, out var value) &&
-               value.ValueKind is not JsonValueKind.Null and not JsonValueKind.Undefined &&
+               value.ValueKind == JsonValueKind.Number &&
                value.TryGetInt32(out var parsed)
             ? parsed
             : null;

@@ -272,8 +272,8 @@ order by ordem nulls last, display
                 // A label is shown as "label (value)", for example "Centro (12)"; when the label
                 // is blank the value alone is shown.
                 options.Add(new ReportLookupOption(
-                    string.IsNullOrWhiteSpace(label) ? value : $"{label} ({value})",
-                    value));
+                    value,
+                    string.IsNullOrWhiteSpace(label) ? value : $"{label} ({value})"));
             }
 
             if (options.Count > 0)

@@ -123,9 +123,9 @@ public static class SimplePdfWriter
             }
             void HeaderRow()
             {
-                // Starts a new page if the header plus 30 points would not fit, so a header never
-                // sits alone at the page bottom.
-                if (y + headerHeight + 30 > height - PageMargin) EndPage(tableHeader: false);
+                // Starts a new page if the header plus the 35 points of a one-line row would not
+                // fit, so a header never sits alone at the page bottom.
+                if (y + headerHeight + 35 > height - PageMargin) EndPage(tableHeader: false);
                 if (indexes.Count == 0) return;
                 page.Rect(PageMargin, y, usableWidth, headerHeight, "0.12 0.25 0.35"); double x = PageMargin;
                 for (int c = 0; c < indexes.Count; c++)

@@ -30,7 +30,7 @@ public sealed class RemoteReportClientTests
     [Fact]
     public async Task ClaimReadsFiltersGivenAsTextAndFillsTheDefaults()
     {
-        var service = new FakeReportService([new { id = 7, report_code = 101, filters_json = """{"datai":"2026-11-01"}""" }]);
+        var service = new FakeReportService([new { id = 7, cod_filial = "1", report_code = 101, filters_json = """{"datai":"2026-11-01"}""" }]);
         var client = new RemoteReportClient(new HttpClient(service), NullLogger<RemoteReportClient>.Instance);
         client.Configure(new EngineOptions(), new EngineActivationState { RemoteEngine = new(FakeReportService.Url, "v1", FakeReportService.ApiKey) });
 
@@ -38,6 +38,7 @@ public sealed class RemoteReportClientTests
 
         Assert.NotNull(job);
         Assert.Equal(("7", "12345678000190", "generate", "pdf"), (job.Id, job.TenantCnpj, job.RequestKind, job.Format));
+        // A code that is not a JSON number gives null.
         Assert.Null(job.CodFilial);
         Assert.Equal(101, job.ReportCode);
         Assert.Equal("2026-11-01", job.Filters!.Value.GetProperty("datai").GetString());

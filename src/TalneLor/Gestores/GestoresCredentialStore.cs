@@ -139,10 +139,13 @@ public sealed class GestoresCredentialStore
             var administrators = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null);
             // Drops inherited rules and grants full control only to LocalSystem and
             // Administrators. A non-administrator who ran the prompt then cannot read the file.
-            security.SetOwner(administrators);
+            // The rules are applied before the owner, which only an administrator may hand to
+            // Administrators, so a failure there still leaves the file restricted.
             security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
             security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(localSystem, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
             security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(administrators, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            files.SetAccessControl(security);
+            security.SetOwner(administrators);
             files.SetAccessControl(security);
         }
         catch (Exception ex)
