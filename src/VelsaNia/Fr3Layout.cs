@@ -9,6 +9,17 @@ using System.Xml.Linq;
 
 namespace VelsaNia;
 
+public sealed record Fr3Table(
+    IReadOnlyList<string> Columns,
+    IReadOnlyList<IReadOnlyDictionary<string, string>> Rows,
+    IReadOnlySet<string> NumericColumns,
+    IReadOnlyDictionary<string, double> Widths,
+    IReadOnlyDictionary<string, string> Formats,
+    IReadOnlyDictionary<int, string> GroupBreaks,
+    IReadOnlyDictionary<int, string> Totals,
+    bool Landscape,
+    IReadOnlyList<string> Notices);
+
 public sealed class Fr3Layout
 {
     private static readonly Regex Reference = new(@"^\[?<?fxRelatorioDados1\.""([^""]+)"">?\]?$", RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));

@@ -6,18 +6,6 @@ using Npgsql;
 
 namespace VelsaNia;
 
-public sealed record Fr3Table(
-    IReadOnlyList<string> Columns,
-    IReadOnlyList<IReadOnlyDictionary<string, string>> Rows,
-    IReadOnlySet<string> NumericColumns,
-    IReadOnlyDictionary<string, double> Widths,
-    IReadOnlyDictionary<string, string> Formats,
-    IReadOnlyDictionary<int, string> GroupBreaks,
-    IReadOnlyDictionary<int, string> Totals,
-    bool Landscape,
-    IReadOnlyList<string> Notices);
-
-
 /// <summary>
 /// Client for the remote engine's report endpoints. Configure must succeed before any request is
 /// built, or every call throws.
