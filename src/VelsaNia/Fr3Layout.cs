@@ -184,13 +184,13 @@ public sealed class Fr3Layout
                 groupMarks[data.Count] = string.Join(" • ", groups.Select((g, i) => {
                     // The displayed value prefers the band's bound field when the query returns
                     // it; otherwise it falls back to the group key itself.
-                    var display = GroupDisplays[g]; var displayValue = available.TryGetValue(display.Value, out var column) && record.TryGetValue(column, out var v) ? v : values[i];
+                    var display = GroupDisplays[g]; var displayValue = available.TryGetValue(display.Value, out var column) && record.TryGetValue(column, out var boundValue) ? boundValue : values[i];
                     if (GroupTemplates.TryGetValue(g, out var template))
                     {
                         // The template is filled only when every field it references is present;
                         // otherwise the plain value stays and a notice is added.
                         if (ReferencedFields(template).All(available.ContainsKey))
-                            displayValue = Regex.Replace(template, @"\[fxRelatorioDados1\.""([^""]+)""\]", m => record.TryGetValue(available[m.Groups[1].Value], out var z) ? z : "", RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
+                            displayValue = Regex.Replace(template, @"\[fxRelatorioDados1\.""([^""]+)""\]", m => record.TryGetValue(available[m.Groups[1].Value], out var fieldValue) ? fieldValue : "", RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
                         else notices.Add("Descrição de agrupamento depende de campo ausente; exibido o identificador disponível.");
                     }
                     return display.Display + ": " + displayValue;

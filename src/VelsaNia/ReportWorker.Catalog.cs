@@ -5,7 +5,7 @@ namespace VelsaNia;
 
 public sealed partial class ReportWorker : BackgroundService
 {
-    private async Task<object> LoadFilialSupportAsync(
+    private async Task<object> LoadReportCatalogAsync(
         ReportJob request,
         CancellationToken cancellationToken)
     {

@@ -24,7 +24,7 @@ public sealed partial class ReportWorker : BackgroundService
                      .Where(kind => !string.IsNullOrWhiteSpace(kind))
                      .Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            if (!ReportWorker.LookupSources.TryGetValue(kind, out var source))
+            if (!LookupSources.TryGetValue(kind, out var source))
             {
                 continue;
             }
@@ -41,13 +41,13 @@ public sealed partial class ReportWorker : BackgroundService
                 }
             }
 
-            string whereClause = source.BranchColumn == null
+            string branchClause = source.BranchColumn == null
                 ? string.Empty
                 : "and " + source.BranchColumn + " = @cod_filial";
             string activeClause = source.ActiveColumn == null
                 ? string.Empty
                 : $"and ({source.ActiveColumn} is null or upper({source.ActiveColumn}::text) = 'A')";
-            string commandText = $"select {source.CodeExpression}::text as value,\r\n       {source.LabelExpression}::text as label\r\nfrom {source.Table}\r\nwhere {source.CodeExpression} is not null\r\n  and nullif(trim({source.LabelExpression}::text), '') is not null\r\n  {whereClause}\r\n  {activeClause}\r\norder by lower({source.LabelExpression}::text)\r\nlimit @limit";
+            string commandText = $"select {source.CodeExpression}::text as value,\r\n       {source.LabelExpression}::text as label\r\nfrom {source.Table}\r\nwhere {source.CodeExpression} is not null\r\n  and nullif(trim({source.LabelExpression}::text), '') is not null\r\n  {branchClause}\r\n  {activeClause}\r\norder by lower({source.LabelExpression}::text)\r\nlimit @limit";
 
             var options = new List<ReportLookupOption>();
             await using var command = new NpgsqlCommand(commandText, connection);
@@ -63,8 +63,8 @@ public sealed partial class ReportWorker : BackgroundService
             await using var reader = await command.ExecuteReaderAsync(cancellationToken);
             while (await reader.ReadAsync(cancellationToken))
             {
-                string value = ReportWorker.ReadString(reader, "value");
-                string label = ReportWorker.ReadString(reader, "label");
+                string value = ReadString(reader, "value");
+                string label = ReadString(reader, "label");
                 if (!string.IsNullOrWhiteSpace(value) && !string.IsNullOrWhiteSpace(label))
                 {
                     // The label shown to the user is prefixed with its code, e.g. code 12 and

@@ -78,7 +78,7 @@ public sealed partial class ReportWorker : BackgroundService
         };
 
         var plan = ComposeReportSql(report, request.Filters, codFilial);
-        var (columnNames, rows, decimalColumns) = await ReadReportRowsAsync(connection, plan.Sql, plan.Parameters, 500, cancellationToken);
+        var (columnNames, rows, numericColumns) = await ReadReportRowsAsync(connection, plan.Sql, plan.Parameters, 500, cancellationToken);
         return new ReportQueryResult(
             codFilial,
             report.Code,
@@ -86,7 +86,7 @@ public sealed partial class ReportWorker : BackgroundService
             plan.DisplayFilters,
             columnNames,
             rows,
-            decimalColumns,
+            numericColumns,
             reportFile);
     }
 
@@ -103,7 +103,7 @@ public sealed partial class ReportWorker : BackgroundService
     {
         var rows = new List<IReadOnlyDictionary<string, string>>();
         var columnNames = new List<string>();
-        var decimalColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var numericColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
 
@@ -138,7 +138,7 @@ public sealed partial class ReportWorker : BackgroundService
                 // (not Boolean or Char), so any numeric column is flagged, not only decimal ones.
                 if (Type.GetTypeCode(reader.GetFieldType(i)) is >= TypeCode.SByte and <= TypeCode.Decimal)
                 {
-                    decimalColumns.Add(reader.GetName(i));
+                    numericColumns.Add(reader.GetName(i));
                 }
             }
 
@@ -159,6 +159,6 @@ public sealed partial class ReportWorker : BackgroundService
 
         // Committing ends the read-only transaction; nothing was written.
         await transaction.CommitAsync(cancellationToken);
-        return (columnNames, rows, decimalColumns);
+        return (columnNames, rows, numericColumns);
     }
 }

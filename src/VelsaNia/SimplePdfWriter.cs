@@ -209,10 +209,10 @@ public static class SimplePdfWriter
         {
             var page = pages[i]; var id = 3 + i * 2;
             Obj(id, $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {N(page.Width)} {N(page.Height)}] /Resources << /Font << /F1 {regular} 0 R /F2 {regular + 1} 0 R >> >> /Contents {4 + i * 2} 0 R >>");
-            var stream2 = page.Content.ToString();
+            var pageContent = page.Content.ToString();
             // Length is in bytes; Escape keeps the content ASCII, so the character count equals
             // the byte count.
-            Obj(4 + i * 2, $"<< /Length {Encoding.ASCII.GetByteCount(stream2)} >>\nstream\n{stream2}endstream");
+            Obj(4 + i * 2, $"<< /Length {Encoding.ASCII.GetByteCount(pageContent)} >>\nstream\n{pageContent}endstream");
         }
         Obj(regular, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
         Obj(regular + 1, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>");

@@ -133,7 +133,7 @@ public sealed class GestoresCredentialStore
     {
         try
         {
-            var files = new FileInfo(path);
+            var file = new FileInfo(path);
             var security = new System.Security.AccessControl.FileSecurity();
             var localSystem = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null);
             var administrators = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null);
@@ -144,9 +144,9 @@ public sealed class GestoresCredentialStore
             security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
             security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(localSystem, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
             security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(administrators, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-            files.SetAccessControl(security);
+            file.SetAccessControl(security);
             security.SetOwner(administrators);
-            files.SetAccessControl(security);
+            file.SetAccessControl(security);
         }
         catch (Exception ex)
         {
