@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using TalneLor.Contracts;
 using TalneLor.Runtime;
-using Npgsql;
 
 namespace VelsaNia;
 

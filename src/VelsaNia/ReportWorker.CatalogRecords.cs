@@ -1,12 +1,3 @@
-using System.Net.Http.Json;
-using System.Security.Principal;
-using System.Text.Json.Serialization;
-using System.Text.Json;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Options;
-using Npgsql;
 namespace VelsaNia;
 
 public sealed partial class ReportWorker : BackgroundService

@@ -1,9 +1,4 @@
-using System.Collections.Concurrent;
 using System.Data;
-using System.Data.Common;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using Microsoft.Extensions.Options;
 using Npgsql;
 
 namespace VelsaNia;

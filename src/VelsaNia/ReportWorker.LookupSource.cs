@@ -1,8 +1,3 @@
-using Microsoft.Extensions.Options;
-using Npgsql;
-using System.Runtime.Versioning;
-using System.Text.Json;
-using System.Text.Encodings.Web;
 namespace VelsaNia;
 
 public sealed partial class ReportWorker : BackgroundService

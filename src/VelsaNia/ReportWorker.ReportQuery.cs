@@ -1,14 +1,4 @@
 using System.Globalization;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Security;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using ICSharpCode.SharpZipLib.Zip;
-using Microsoft.Extensions.Options;
 using Npgsql;
 
 namespace VelsaNia;

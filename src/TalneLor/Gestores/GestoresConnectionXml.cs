@@ -1,5 +1,4 @@
 using System.Xml.Linq;
-using Microsoft.Extensions.Logging;
 using TalneLor.Runtime;
 
 namespace TalneLor.Gestores;
