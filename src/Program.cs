@@ -1,6 +1,7 @@
 using VelsaNia;
 using TalneLor.Gestores;
 using TalneLor.Runtime;
+using Microsoft.Extensions.Options;
 
 var builder = Host.CreateApplicationBuilder(args);
 builder.Logging.AddFilter("System.Net.Http.HttpClient", LogLevel.Warning);
@@ -14,7 +15,7 @@ builder.Services.AddWindowsService(options =>
 builder.Services.Configure<EngineOptions>(builder.Configuration.GetSection("GarrobexEngine"));
 // Registers the bound options object itself, so services can take EngineOptions directly and all
 // share the one instance.
-builder.Services.AddSingleton(sp => sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<EngineOptions>>().Value);
+builder.Services.AddSingleton(sp => sp.GetRequiredService<IOptions<EngineOptions>>().Value);
 builder.Services.Configure<GestoresXmlServiceOptions>(builder.Configuration.GetSection("VelsaNia"));
 // The credential store depends on Windows DPAPI, so it is registered only on Windows.
 if (OperatingSystem.IsWindows())

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using TalneLor.Contracts;
@@ -100,7 +101,7 @@ public sealed class RemoteReportClient
         await using var stream = File.OpenRead(filePath);
         form.Add(new StreamContent(stream), "file", Path.GetFileName(filePath));
         // Invariant culture keeps the count free of locale separators.
-        form.Add(new StringContent(rowCount.ToString(System.Globalization.CultureInfo.InvariantCulture)), "rowCount");
+        form.Add(new StringContent(rowCount.ToString(CultureInfo.InvariantCulture)), "rowCount");
         using var httpRequest = CreateRequest(HttpMethod.Post, $"gestores/reports/service/{Uri.EscapeDataString(request.Id)}/complete", request.TenantCnpj);
         httpRequest.Content = form;
         using var response = await _httpClient.SendAsync(httpRequest, cancellationToken);

@@ -1,5 +1,6 @@
 using System.Globalization;
 using Npgsql;
+using NpgsqlTypes;
 
 namespace VelsaNia;
 
@@ -38,8 +39,8 @@ public sealed partial class ReportWorker : BackgroundService
         await using (var command = new NpgsqlCommand(reportLookupSql, connection))
         {
             // Typed, so that a null id or code still tells the server the parameter's type.
-            command.Parameters.AddWithValue("id_rel", NpgsqlTypes.NpgsqlDbType.Text, (object?)request.ReportId ?? DBNull.Value);
-            command.Parameters.AddWithValue("cod_rel", NpgsqlTypes.NpgsqlDbType.Integer, (object?)request.ReportCode ?? DBNull.Value);
+            command.Parameters.AddWithValue("id_rel", NpgsqlDbType.Text, (object?)request.ReportId ?? DBNull.Value);
+            command.Parameters.AddWithValue("cod_rel", NpgsqlDbType.Integer, (object?)request.ReportCode ?? DBNull.Value);
             command.Parameters.AddWithValue("cod_filial", codFilial);
 
             await using var reader = await command.ExecuteReaderAsync(cancellationToken);

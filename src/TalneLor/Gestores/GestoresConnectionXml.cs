@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml.Linq;
 using TalneLor.Runtime;
 
@@ -74,14 +75,14 @@ public static class GestoresConnectionXml
             throw new InvalidOperationException("Banco nao encontrado no arquivo de conexao: " + path);
         }
         // A missing or non-numeric port falls back to 5432, the PostgreSQL default.
-        var port = int.TryParse(portText, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var parsedPort) ? parsedPort : 5432;
+        var port = int.TryParse(portText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedPort) ? parsedPort : 5432;
         // A "host:port" value overrides the port, e.g. "db01:5433" gives host "db01" and port
         // 5433. A non-numeric suffix is still stripped, but the earlier port is kept.
         if (host.Contains(':', StringComparison.Ordinal))
         {
             var parts = host.Split(':', 2);
             host = parts[0];
-            if (int.TryParse(parts[1], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out parsedPort))
+            if (int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedPort))
             {
                 port = parsedPort;
             }

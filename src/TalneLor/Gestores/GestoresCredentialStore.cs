@@ -1,4 +1,7 @@
+using System.Runtime.Versioning;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using TalneLor.Runtime;
@@ -8,7 +11,7 @@ namespace TalneLor.Gestores;
 /// <summary>
 /// Armazena usuario e senha PostgreSQL do Gestores em um cofre local, com a senha protegida por DPAPI no escopo desta maquina.
 /// </summary>
-[System.Runtime.Versioning.SupportedOSPlatform("windows")]
+[SupportedOSPlatform("windows")]
 public sealed class GestoresCredentialStore
 {
     /// <summary>
@@ -133,16 +136,16 @@ public sealed class GestoresCredentialStore
         try
         {
             var file = new FileInfo(path);
-            var security = new System.Security.AccessControl.FileSecurity();
-            var localSystem = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null);
-            var administrators = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null);
+            var security = new FileSecurity();
+            var localSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+            var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             // Drops inherited rules and grants full control only to LocalSystem and
             // Administrators. A non-administrator who ran the prompt then cannot read the file.
             // The rules are applied before the owner, which only an administrator may hand to
             // Administrators, so a failure there still leaves the file restricted.
             security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-            security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(localSystem, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-            security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(administrators, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            security.AddAccessRule(new FileSystemAccessRule(localSystem, FileSystemRights.FullControl, AccessControlType.Allow));
+            security.AddAccessRule(new FileSystemAccessRule(administrators, FileSystemRights.FullControl, AccessControlType.Allow));
             file.SetAccessControl(security);
             security.SetOwner(administrators);
             file.SetAccessControl(security);
