@@ -112,7 +112,7 @@ order by f.id_rel,
             reports.Values.SelectMany(static report => report.Filters).Select(static filter => filter.Id),
             cancellationToken);
 
-        var lookupKinds = await LoadLookupOptionsAsync(
+        var lookupOptions = await LoadLookupOptionsAsync(
             reports.Values
                 .SelectMany(static report => report.Filters)
                 .Select(static filter => filter.LookupKind)
@@ -135,7 +135,7 @@ order by f.id_rel,
                 }
 
                 if (!string.IsNullOrWhiteSpace(filter.LookupKind)
-                    && lookupKinds.TryGetValue(filter.LookupKind, out var options))
+                    && lookupOptions.TryGetValue(filter.LookupKind, out var options))
                 {
                     report.Filters[i] = filter with { Options = options };
                 }
