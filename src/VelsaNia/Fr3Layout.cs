@@ -115,12 +115,12 @@ public sealed class Fr3Layout
             if (bound != null) templates[name] = Attr(bound, "Text");
         }
         var aggregates = new List<Aggregate>();
-        foreach (var n in document.Descendants("TfrxSysMemoView"))
+        foreach (var memo in document.Descendants("TfrxSysMemoView"))
         {
-            var text = Attr(n, "Text");
+            var text = Attr(memo, "Text");
             if (!text.Contains("SUM(", StringComparison.OrdinalIgnoreCase) && !text.Contains("COUNT(", StringComparison.OrdinalIgnoreCase)) continue;
             var match = Regex.Match(text, @"^\[(SUM|COUNT)\((.*)\)\]$", RegexOptions.IgnoreCase, TimeSpan.FromSeconds(1));
-            var group = n.Parent?.Name.LocalName == "TfrxGroupFooter";
+            var group = memo.Parent?.Name.LocalName == "TfrxGroupFooter";
             var count = match.Success && match.Groups[1].Value.Equals("COUNT", StringComparison.OrdinalIgnoreCase);
             var body = match.Groups[2].Value;
             var separator = body.LastIndexOf(',');
@@ -135,10 +135,10 @@ public sealed class Fr3Layout
             // also need exactly one recognised group, because subtotals are cut at every change of
             // the combined group key.
             if (!match.Success || !detailPages.Any(m => Attr(m, "Name") == sourceBand) ||
-                (group && groups.Count != 1) || (n.Parent?.Name.LocalName is not ("TfrxGroupFooter" or "TfrxFooter" or "TfrxReportSummary")) ||
+                (group && groups.Count != 1) || (memo.Parent?.Name.LocalName is not ("TfrxGroupFooter" or "TfrxFooter" or "TfrxReportSummary")) ||
                 (!count && !TryTerms(expression, out _)))
             { notices.Add("Há totais ou expressões do original que exigem adaptação específica; não são estimados neste arquivo."); continue; }
-            aggregates.Add(new(expression, count, group, Attr(n, "DisplayFormat.FormatStr")));
+            aggregates.Add(new(expression, count, group, Attr(memo, "DisplayFormat.FormatStr")));
         }
         // Groups and aggregates are deduplicated so a repeated band or summary memo does not print
         // twice.
